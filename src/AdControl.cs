@@ -139,7 +139,7 @@ namespace TelvoVan
 				// The installation is reported once: only when no report has been saved and the
 				// tracking state has not started, which also stops several controls from reporting
 				// at the same time.
-				if (controlSettings.IsInstallationReported == null && TelvoVanTrackingSDK.State == TelvoVanTrackingState.NotStarted)
+				if (controlSettings.IsInstallationReported == null && TelvoVanTrackingSDK.State == TelvoVanTrackingState.Idle)
 				{
 					TelvoVanTrackingSDK.State = TelvoVanTrackingState.Running;
 					networkManager.ReportInstallation();

@@ -1,5 +1,4 @@
 using Microsoft.Phone.Info;
-using Microsoft.Phone.Networking.Voip;
 using Microsoft.Phone.Shell;
 using System.Windows;
 

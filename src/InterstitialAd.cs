@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Phone.Controls;
-using Microsoft.Phone.Controls.Primitives;
 using Microsoft.Phone.Shell;
 
 namespace TelvoVan
