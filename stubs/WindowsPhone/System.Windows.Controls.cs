@@ -27,6 +27,30 @@ namespace System.Windows.Controls
         }
 
         /// <summary>
+        /// The applied template's root.
+        /// </summary>
+        internal override IEnumerable<UIElement> LogicalChildren
+        {
+            get { return new[] { templateRoot }.Where(root => root != null); }
+        }
+
+        /// <summary>
+        /// Applies the template of DefaultStyleKey's style from Themes/Generic.xaml in that type's
+        /// assembly, then calls OnApplyTemplate.
+        /// </summary>
+        internal override void OnJoining()
+        {
+            var styleKey = DefaultStyleKey as Type;
+            if (templateRoot != null || styleKey == null)
+            {
+                return;
+            }
+            templateRoot = XamlLoader.LoadTemplate(styleKey);
+            Adopt(templateRoot);
+            OnApplyTemplate();
+        }
+
+        /// <summary>
         /// The named element of the applied template, or null.
         /// </summary>
         protected DependencyObject GetTemplateChild(string childName)
@@ -60,6 +84,14 @@ namespace System.Windows.Controls
                 content = value;
                 Adopt(content);
             }
+        }
+
+        /// <summary>
+        /// The view's root.
+        /// </summary>
+        internal override IEnumerable<UIElement> LogicalChildren
+        {
+            get { return new[] { content }.Where(child => child != null); }
         }
     }
 
@@ -113,6 +145,14 @@ namespace System.Windows.Controls
         /// The panel's background.
         /// </summary>
         public Brush Background { get; set; }
+
+        /// <summary>
+        /// The panel's children.
+        /// </summary>
+        internal override IEnumerable<UIElement> LogicalChildren
+        {
+            get { return Children; }
+        }
     }
 
     /// <summary>
@@ -164,6 +204,14 @@ namespace System.Windows.Controls
                 child = value;
                 Adopt(child);
             }
+        }
+
+        /// <summary>
+        /// The child.
+        /// </summary>
+        internal override IEnumerable<UIElement> LogicalChildren
+        {
+            get { return new[] { child }.Where(element => element != null); }
         }
 
         /// <summary>
@@ -236,6 +284,14 @@ namespace System.Windows.Controls.Primitives
         }
 
         /// <summary>
+        /// The child.
+        /// </summary>
+        internal override IEnumerable<UIElement> LogicalChildren
+        {
+            get { return new[] { child }.Where(element => element != null); }
+        }
+
+        /// <summary>
         /// Whether the popup is shown.
         /// </summary>
         public bool IsOpen
@@ -248,6 +304,14 @@ namespace System.Windows.Controls.Primitives
                     return;
                 }
                 isOpen = value;
+                if (value)
+                {
+                    Join();
+                }
+                else
+                {
+                    Leave();
+                }
                 lock (openPopups)
                 {
                     if (value)

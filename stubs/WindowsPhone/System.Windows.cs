@@ -451,25 +451,93 @@ namespace System.Windows
         }
 
         /// <summary>
-        /// Makes child this element's child.
+        /// Whether the element is in the live tree, under the root visual or an open popup.
+        /// </summary>
+        internal bool IsLive { get; private set; }
+
+        /// <summary>
+        /// The element's children in the tree.
+        /// </summary>
+        internal virtual IEnumerable<UIElement> LogicalChildren
+        {
+            get { return Enumerable.Empty<UIElement>(); }
+        }
+
+        /// <summary>
+        /// Makes child this element's child; it joins the live tree if this element is in it.
         /// </summary>
         internal void Adopt(UIElement child)
         {
             if (child != null)
             {
                 child.ParentElement = this;
+                if (IsLive)
+                {
+                    child.Join();
+                }
             }
         }
 
         /// <summary>
-        /// Takes child out of this element.
+        /// Takes child out of this element and out of the live tree.
         /// </summary>
         internal void Release(UIElement child)
         {
             if (child != null)
             {
                 child.ParentElement = null;
+                child.Leave();
             }
+        }
+
+        /// <summary>
+        /// Brings the element and its children into the live tree; each is marked live before any
+        /// Loaded is raised, children first.
+        /// </summary>
+        internal void Join()
+        {
+            if (IsLive)
+            {
+                return;
+            }
+            OnJoining();
+            IsLive = true;
+            foreach (var child in LogicalChildren.ToList())
+            {
+                child.Join();
+            }
+            OnLiveChanged();
+        }
+
+        /// <summary>
+        /// Takes the element and its children out of the live tree.
+        /// </summary>
+        internal void Leave()
+        {
+            if (!IsLive)
+            {
+                return;
+            }
+            IsLive = false;
+            foreach (var child in LogicalChildren.ToList())
+            {
+                child.Leave();
+            }
+            OnLiveChanged();
+        }
+
+        /// <summary>
+        /// Called before the element joins the live tree.
+        /// </summary>
+        internal virtual void OnJoining()
+        {
+        }
+
+        /// <summary>
+        /// Called after the element joined or left the live tree.
+        /// </summary>
+        internal virtual void OnLiveChanged()
+        {
         }
     }
 
@@ -507,7 +575,12 @@ namespace System.Windows
         public double Width
         {
             get { return width; }
-            set { width = value; }
+            set
+            {
+                var changed = !width.Equals(value);
+                width = value;
+                OnSizeSet(changed);
+            }
         }
 
         /// <summary>
@@ -516,7 +589,12 @@ namespace System.Windows
         public double Height
         {
             get { return height; }
-            set { height = value; }
+            set
+            {
+                var changed = !height.Equals(value);
+                height = value;
+                OnSizeSet(changed);
+            }
         }
 
         /// <summary>
@@ -586,6 +664,35 @@ namespace System.Windows
         }
 
         /// <summary>
+        /// Raises Loaded or Unloaded.
+        /// </summary>
+        internal override void OnLiveChanged()
+        {
+            var handler = IsLive ? Loaded : Unloaded;
+            if (handler != null)
+            {
+                handler(this, new RoutedEventArgs());
+            }
+        }
+
+        /// <summary>
+        /// Raises SizeChanged through the dispatcher after a live element's size changed.
+        /// </summary>
+        private void OnSizeSet(bool changed)
+        {
+            if (changed && IsLive)
+            {
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    if (SizeChanged != null)
+                    {
+                        SizeChanged(this, new SizeChangedEventArgs(new Size(ActualWidth, ActualHeight)));
+                    }
+                });
+            }
+        }
+
+        /// <summary>
         /// The object of that name in the view this element belongs to, or null.
         /// </summary>
         public object FindName(string name)
@@ -635,7 +742,18 @@ namespace System.Windows
         public UIElement RootVisual
         {
             get { return rootVisual; }
-            set { rootVisual = value; }
+            set
+            {
+                if (rootVisual != null)
+                {
+                    rootVisual.Leave();
+                }
+                rootVisual = value;
+                if (rootVisual != null)
+                {
+                    rootVisual.Join();
+                }
+            }
         }
 
         /// <summary>
@@ -648,7 +766,7 @@ namespace System.Windows
         /// </summary>
         public static void LoadComponent(object component, Uri resourceLocator)
         {
-            throw new NotSupportedException(resourceLocator.ToString());
+            XamlLoader.LoadComponent(component, resourceLocator);
         }
     }
 

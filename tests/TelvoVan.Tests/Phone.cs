@@ -1,6 +1,7 @@
 using System.IO.IsolatedStorage;
 using System.Runtime.ExceptionServices;
 using System.Windows;
+using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using Xunit;
 
@@ -16,7 +17,7 @@ namespace TelvoVan.Tests
     {
         internal static readonly PhoneApplicationFrame Frame = Run(() =>
         {
-            var frame = new PhoneApplicationFrame { Content = new PhoneApplicationPage() };
+            var frame = new PhoneApplicationFrame { Content = new PhoneApplicationPage { Content = new Grid() } };
             new Application().RootVisual = frame;
             return frame;
         });
@@ -31,6 +32,14 @@ namespace TelvoVan.Tests
         internal static PhoneApplicationPage Page
         {
             get { return (PhoneApplicationPage)Frame.Content; }
+        }
+
+        /// <summary>
+        /// The page's panel.
+        /// </summary>
+        internal static Grid LayoutRoot
+        {
+            get { return (Grid)Page.Content; }
         }
 
         /// <summary>
