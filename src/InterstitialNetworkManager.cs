@@ -416,6 +416,7 @@ namespace TelvoVan
             try
             {
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(ad.ImageURL);
+                webRequest.AllowReadStreamBuffering = true;
                 webRequest.BeginGetResponse(new AsyncCallback(LoadAdImageCallback), webRequest);
             }
             catch { }

@@ -57,6 +57,7 @@ namespace TelvoVan
             //Initialize network manager
             NetworkManager networkManager = new NetworkManager(TelvoVanTrackingSDK.ControlVersion);
             networkManager.InstallationLogCompleted += networkManager_InstallationLogCompleted;
+            networkManager.AppId = appId;
 
             //Get installation id
             controlSettings = SettingsManager.GetSettings();

@@ -238,6 +238,7 @@ namespace TelvoVan.Models
             {
                 // Set up network request for loading ad image.
                 HttpWebRequest networkRequest = (HttpWebRequest)WebRequest.Create(ad.ImageURL);
+                networkRequest.AllowReadStreamBuffering = true;
                 // Begin async request.
                 networkRequest.BeginGetResponse(new AsyncCallback(LoadAdImageCallback), networkRequest);
             }

@@ -1,8 +1,13 @@
 using System.IO.IsolatedStorage;
+using System.Net;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
+using AdServer;
+using Microsoft.Extensions.Hosting;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
+using TelvoVan.Models;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,8 +15,9 @@ using Xunit;
 namespace TelvoVan.Tests
 {
     /// <summary>
-    /// Plays the phone app for the tests: one application whose root is a frame showing a page, and
-    /// the UI thread that the library runs on.
+    /// Plays the phone app for the tests: one application whose root is a frame showing a page, the
+    /// UI thread that the library runs on, and the stand-in ad server, which the proxy setting
+    /// points the library's host names at.
     /// </summary>
     internal static class Phone
     {
@@ -23,10 +29,13 @@ namespace TelvoVan.Tests
         });
 
         /// <summary>
-        /// Starts the application before any test's first call.
+        /// Starts the application and the server before any test's first call.
         /// </summary>
         static Phone()
         {
+            var server = AdServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
+            server.Start();
+            WebRequest.DefaultWebProxy = new WebProxy(server.Urls.First());
         }
 
         internal static PhoneApplicationPage Page
@@ -95,10 +104,87 @@ namespace TelvoVan.Tests
         }
 
         /// <summary>
+        /// The number of requests the server has had.
+        /// </summary>
+        internal static int RequestCount
+        {
+            get { return AdServerApp.Requests.Count; }
+        }
+
+        /// <summary>
+        /// The server's requests after the first mark ones.
+        /// </summary>
+        internal static List<string> RequestsAfter(int mark)
+        {
+            return AdServerApp.Requests.Skip(mark).ToList();
+        }
+
+        /// <summary>
+        /// Waits for the first request after the first mark ones that starts with methodAndPath.
+        /// </summary>
+        internal static string WaitForRequest(int mark, string methodAndPath)
+        {
+            WaitFor(() => RequestsAfter(mark).Any(line => line.StartsWith(methodAndPath + " ")), methodAndPath);
+            return RequestsAfter(mark).First(line => line.StartsWith(methodAndPath + " "));
+        }
+
+        /// <summary>
+        /// Puts a banner for adUnitId on the page after the setup, with the text ad cache empty, and
+        /// collects the ads it announces.
+        /// </summary>
+        internal static AdControl AddBanner(string adUnitId, List<TextAdInfo> loaded, Action<AdControl> setup = null)
+        {
+            EmptyBannerCache();
+            return Run(() =>
+            {
+                var banner = new AdControl { AppKey = "test-app-key", AdUnitId = adUnitId };
+                banner.AdLoaded += (sender, e) => loaded.Add(e.NewAd);
+                setup?.Invoke(banner);
+                LayoutRoot.Children.Add(banner);
+                return banner;
+            });
+        }
+
+        /// <summary>
+        /// Empties the text ad cache that all banners share.
+        /// </summary>
+        internal static void EmptyBannerCache()
+        {
+            typeof(AdCacher).GetField("cachedAd", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
+
+        /// <summary>
+        /// The banner's private field of that name.
+        /// </summary>
+        internal static T Part<T>(AdControl banner, string field)
+        {
+            return (T)typeof(AdControl).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(banner);
+        }
+
+        /// <summary>
+        /// The saved settings as text, or empty while they cannot be read.
+        /// </summary>
+        internal static string SavedSettings()
+        {
+            try
+            {
+                using (var stream = IsolatedStorageFile.GetUserStoreForApplication().OpenFile("_TelvoVan\\settings.xml", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    return new StreamReader(stream).ReadToEnd();
+                }
+            }
+            catch (IOException)
+            {
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
         /// Removes the saved settings, as on a first start.
         /// </summary>
         internal static void RemoveSettings()
         {
+            TelvoVanTrackingSDK.State = TelvoVanTrackingState.Idle;
             var store = IsolatedStorageFile.GetUserStoreForApplication();
             if (store.FileExists("_TelvoVan\\settings.xml"))
             {
