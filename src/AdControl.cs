@@ -279,11 +279,12 @@ namespace TelvoVan
 				{
 					FrameworkElement coveringElement;
 					if (ObstructionDetector.IsElementObstructed(this, visibilityCheckMarker1, visibilityCheckMarker2, visibilityCheckMarker3, visibilityCheckMarker4, out coveringElement, IsTest))
+					{
 						result = AdCoveredState.Covered;
-					// This event fires whenever the obstruction check runs, with whatever covering
-					// element it reported, not only when the ad is covered.
-					if (AdCovered != null)
-						AdCovered.Invoke(this, new AdCoveredEventArgs(coveringElement));
+						// This event fires only when the ad is covered, with the covering element.
+						if (AdCovered != null)
+							AdCovered.Invoke(this, new AdCoveredEventArgs(coveringElement));
+					}
 				}
 				else
 					result = AdCoveredState.Covered;

@@ -183,19 +183,18 @@ namespace TelvoVan
             try
             {
                 var bitmapImage = this.CreateBitmapImage(e.ImageData);
-                // AdLoaded fires before the ad is cached, so IsFreshInterstitialAvailable is still
-                // false inside the handler.
-                this.OnAdLoaded(this.currentAd);
-
                 InterstitialAdCacher.Cache(this.currentAd, bitmapImage);
+
+                // The showing flag is cleared before AdLoaded, so a ShowAd called by a handler keeps
+                // it set while its popup is open.
+                TelvoVanClient.IsInterstitialShowing = false;
+                this.OnAdLoaded(this.currentAd);
             }
             catch
             {
                 this.OnAdLoadingError(new Exception("Failed to load an ad"));
+                TelvoVanClient.IsInterstitialShowing = false;
             }
-
-            // The showing flag is cleared even though no popup opened on this prefetch path.
-            TelvoVanClient.IsInterstitialShowing = false;
         }
 
         private void OnAdLoaded(object sender, InterstitialAdLoadedEventArgs e)

@@ -537,6 +537,8 @@ namespace TelvoVan
                     InterstitialAdInfo adInfo = (InterstitialAdInfo)ds.ReadObject(response.GetResponseStream());
                     if (adInfo != null)
                         Deployment.Current.Dispatcher.BeginInvoke(() => OnAdLoaded(adInfo));
+                    else
+                        Deployment.Current.Dispatcher.BeginInvoke(() => OnNoAd("No ad for this ad unit"));
                 }
                 catch (Exception excp)
                 {

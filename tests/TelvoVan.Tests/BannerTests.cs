@@ -21,7 +21,7 @@ namespace TelvoVan.Tests
             var banner = Phone.AddBanner("text-banner", loaded);
             try
             {
-                Assert.Contains("appKey=test-app-key hostAppId=text-banner", Phone.WaitForRequest(mark, "GET /Serve2/LogInstallation"));
+                Phone.WaitForRequest(mark, "GET /Serve2/LogInstallation", "appKey=test-app-key hostAppId=text-banner");
                 Phone.WaitFor(() => loaded.Count == 1, "the text ad");
                 Phone.Run(() =>
                 {
@@ -31,7 +31,7 @@ namespace TelvoVan.Tests
                     Assert.Equal(Visibility.Visible, Phone.Part<UIElement>(banner, "telvoVanLogo").Visibility);
                     Assert.Equal(Visibility.Collapsed, Phone.Part<Image>(banner, "imageAd").Visibility);
                 });
-                Assert.Contains("textAdId=11", Phone.WaitForRequest(mark, "GET /Serve2/LogAdImpression"));
+                Phone.WaitForRequest(mark, "GET /Serve2/LogAdImpression", "textAdId=11");
             }
             finally
             {
@@ -122,7 +122,7 @@ namespace TelvoVan.Tests
                 Phone.LayoutRoot.Children.Remove(banner);
                 Phone.LayoutRoot.Children.Add(banner);
             });
-            Assert.Contains("textAdId=13", Phone.WaitForRequest(mark, "GET /Serve2/LogAdClick"));
+            Phone.WaitForRequest(mark, "GET /Serve2/LogAdClick", "textAdId=13");
             Phone.WaitFor(() => !Phone.SavedSettings().Contains("<ClickedAdId>"), "the logged click to be cleared");
             Phone.Run(() => Phone.LayoutRoot.Children.Remove(banner));
 
@@ -132,7 +132,7 @@ namespace TelvoVan.Tests
             mark = Phone.RequestCount;
             Phone.Run(() => banner.SimulateTap());
             Assert.Equal("5550199", PhoneCallTask.LastPhoneNumber);
-            Assert.Contains("textAdId=14", Phone.WaitForRequest(mark, "GET /Serve2/LogAdClick"));
+            Phone.WaitForRequest(mark, "GET /Serve2/LogAdClick", "textAdId=14");
             Phone.WaitFor(() => !Phone.SavedSettings().Contains("<ClickedAdId>"), "the logged call to be cleared");
             Phone.Run(() => Phone.LayoutRoot.Children.Remove(banner));
         }
@@ -155,8 +155,7 @@ namespace TelvoVan.Tests
                     banner.Visibility = Visibility.Collapsed;
                     banner.Visibility = Visibility.Visible;
                 });
-                Assert.Contains("appKey=changed-app-key hostAppId=image-banner", Phone.WaitForRequest(mark, "GET /Serve2/GetAd"));
-                Assert.EndsWith("isTest=True", Phone.RequestsAfter(mark).First(line => line.Contains("hostAppId=image-banner")));
+                Assert.EndsWith("isTest=True", Phone.WaitForRequest(mark, "GET /Serve2/GetAd", "appKey=changed-app-key hostAppId=image-banner"));
             }
             finally
             {

@@ -6,6 +6,7 @@ using AdServer;
 using Microsoft.Extensions.Hosting;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using Microsoft.Phone.Controls;
 using TelvoVan.Models;
 using Xunit;
@@ -120,12 +121,14 @@ namespace TelvoVan.Tests
         }
 
         /// <summary>
-        /// Waits for the first request after the first mark ones that starts with methodAndPath.
+        /// Waits for the first request after the first mark ones that starts with methodAndPath and
+        /// holds field.
         /// </summary>
-        internal static string WaitForRequest(int mark, string methodAndPath)
+        internal static string WaitForRequest(int mark, string methodAndPath, string field = "")
         {
-            WaitFor(() => RequestsAfter(mark).Any(line => line.StartsWith(methodAndPath + " ")), methodAndPath);
-            return RequestsAfter(mark).First(line => line.StartsWith(methodAndPath + " "));
+            Func<string, bool> matches = line => (line + " ").StartsWith(methodAndPath + " ") && line.Contains(field);
+            WaitFor(() => RequestsAfter(mark).Any(matches), methodAndPath + " " + field);
+            return RequestsAfter(mark).First(matches);
         }
 
         /// <summary>
@@ -143,6 +146,30 @@ namespace TelvoVan.Tests
                 LayoutRoot.Children.Add(banner);
                 return banner;
             });
+        }
+
+        /// <summary>
+        /// Initializes the library and creates a test interstitial for adUnitId, with the
+        /// interstitial cache empty; setup hooks its events.
+        /// </summary>
+        internal static InterstitialAd NewInterstitial(string adUnitId, Action<InterstitialAd> setup)
+        {
+            InterstitialAdCacher.GetAd();
+            return Run(() =>
+            {
+                TelvoVanClient.Initialize("test-app-key");
+                var interstitial = new InterstitialAd(adUnitId, true);
+                setup(interstitial);
+                return interstitial;
+            });
+        }
+
+        /// <summary>
+        /// The interstitial's view in the open popup, or null; called on the UI thread.
+        /// </summary>
+        internal static InterstitialUserControl OpenView()
+        {
+            return VisualTreeHelper.GetOpenPopups().Select(popup => popup.Child).OfType<InterstitialUserControl>().SingleOrDefault();
         }
 
         /// <summary>
