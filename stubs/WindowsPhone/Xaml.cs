@@ -1,6 +1,7 @@
 // Stand-in for the Windows Phone 8 SDK's XAML parser: builds views and control templates from the
 // XAML embedded in an assembly, with System.Xml.Linq. Elements are stand-in types, attributes set
 // properties, x:Name and x:Key fill names and resources, event attributes hook the root's methods.
+// Property elements other than Resources are not read.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -54,23 +55,14 @@ namespace System.Windows
 
         private static object Create(XElement element, object root, Dictionary<string, object> names)
         {
-            var instance = Activator.CreateInstance(FindType(element));
+            var instance = Activator.CreateInstance(FindType(element.Name.LocalName));
             Fill(instance, element, root ?? instance, names);
             return instance;
         }
 
-        private static Type FindType(XElement element)
+        private static Type FindType(string name)
         {
-            var xmlns = element.Name.NamespaceName;
-            if (xmlns.StartsWith("clr-namespace:"))
-            {
-                var clrNamespace = xmlns.Substring("clr-namespace:".Length).Split(';')[0];
-                return AppDomain.CurrentDomain.GetAssemblies()
-                    .Select(a => a.GetType(clrNamespace + "." + element.Name.LocalName))
-                    .First(t => t != null);
-            }
-            return typeof(UIElement).Assembly.GetTypes()
-                .First(t => t.IsPublic && t.Name == element.Name.LocalName && t.Namespace.StartsWith("System.Windows"));
+            return typeof(UIElement).Assembly.GetTypes().First(t => t.IsPublic && t.Name == name && t.Namespace.StartsWith("System.Windows"));
         }
 
         private static void Fill(object instance, XElement element, object root, Dictionary<string, object> names)
@@ -81,22 +73,15 @@ namespace System.Windows
             }
             foreach (var child in element.Elements())
             {
-                var propertyName = child.Name.LocalName.Split('.');
-                if (propertyName.Length == 1)
+                if (!child.Name.LocalName.EndsWith(".Resources"))
                 {
                     AddContent(instance, (UIElement)Create(child, root, names));
+                    continue;
                 }
-                else if (propertyName[1] == "Resources")
+                foreach (var resource in child.Elements())
                 {
-                    foreach (var resource in child.Elements())
-                    {
-                        var key = (string)resource.Attribute(X + "Key") ?? (string)resource.Attribute(X + "Name");
-                        ((FrameworkElement)instance).Resources.Add(key, Create(resource, root, names));
-                    }
-                }
-                else
-                {
-                    instance.GetType().GetProperty(propertyName[1]).SetValue(instance, Create(child.Elements().First(), root, names));
+                    var key = (string)resource.Attribute(X + "Key") ?? (string)resource.Attribute(X + "Name");
+                    ((FrameworkElement)instance).Resources.Add(key, Create(resource, root, names));
                 }
             }
         }
@@ -124,8 +109,7 @@ namespace System.Windows
             if (name.Contains("."))
             {
                 var parts = name.Split('.');
-                var owner = typeof(UIElement).Assembly.GetTypes().First(t => t.IsPublic && t.Name == parts[0]);
-                var property = (DependencyProperty)owner.GetField(parts[1] + "Property").GetValue(null);
+                var property = (DependencyProperty)FindType(parts[0]).GetField(parts[1] + "Property").GetValue(null);
                 ((DependencyObject)instance).SetValue(property, Convert(attribute.Value, typeof(int)));
                 return;
             }
@@ -165,9 +149,7 @@ namespace System.Windows
             if (type == typeof(Thickness))
             {
                 var sides = text.Split(',').Select(side => double.Parse(side, CultureInfo.InvariantCulture)).ToArray();
-                return sides.Length == 1 ? new Thickness(sides[0])
-                    : sides.Length == 2 ? new Thickness(sides[0], sides[1], sides[0], sides[1])
-                    : new Thickness(sides[0], sides[1], sides[2], sides[3]);
+                return sides.Length == 1 ? new Thickness(sides[0]) : new Thickness(sides[0], sides[1], sides[2], sides[3]);
             }
             if (type == typeof(Brush))
             {

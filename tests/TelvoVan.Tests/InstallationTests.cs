@@ -17,7 +17,7 @@ namespace TelvoVan.Tests
             Phone.Run(() => TelvoVanClient.Initialize("init-app-key"));
 
             var report = Phone.WaitForRequest(mark, "POST /ServeInt/LogInstallation");
-            var installationId = SettingsManager.GetSettings().InstallationId.ToString("N");
+            var installationId = TelvoVanClient.InstallationInfo.InstallationId;
             Assert.Contains("appKey=init-app-key installationId=" + installationId, report);
             Assert.Equal("Stand-in phone", TelvoVanClient.InstallationInfo.DeviceName);
             Assert.Equal(1280, TelvoVanClient.InstallationInfo.ScreenHeight);
@@ -28,6 +28,7 @@ namespace TelvoVan.Tests
             Thread.Sleep(500);
             Assert.DoesNotContain(Phone.RequestsAfter(mark), line => line.Contains("LogInstallation"));
             Assert.Equal(installationId, TelvoVanClient.InstallationInfo.InstallationId);
+            Assert.Equal(installationId, SettingsManager.GetSettings().InstallationId.ToString("N"));
         }
 
         [Fact]
