@@ -213,15 +213,6 @@ namespace System.Windows
     public struct Point
     {
         /// <summary>
-        /// A point at x, y.
-        /// </summary>
-        public Point(double x, double y) : this()
-        {
-            X = x;
-            Y = y;
-        }
-
-        /// <summary>
         /// Horizontal position.
         /// </summary>
         public double X { get; set; }
@@ -825,19 +816,19 @@ namespace System.Windows.Interop
     }
 
     /// <summary>
-    /// The host's content area: 480x800 at scale factor 100 unless the host sets other values.
+    /// The host's content area: 480x800 at scale factor 100 unless the host sets another factor.
     /// </summary>
     public class Content
     {
         /// <summary>
         /// Width in portrait.
         /// </summary>
-        public double ActualWidth { get; set; } = 480;
+        public double ActualWidth { get; } = 480;
 
         /// <summary>
         /// Height in portrait.
         /// </summary>
-        public double ActualHeight { get; set; } = 800;
+        public double ActualHeight { get; } = 800;
 
         /// <summary>
         /// Scale factor in percent.
