@@ -18,7 +18,8 @@ Deployment.Current.Dispatcher.BeginInvoke(() =>
     TelvoVanTrackingSDK.StartTracking("example-app");
 
     var banner = new AdControl { AppKey = "example-app-key", AdUnitId = "example-banner", IsTest = true };
-    banner.AdLoaded += (sender, e) => Console.WriteLine("Banner AdLoaded: {0} / {1} / {2} / {3}", e.NewAd.Line1, e.NewAd.Line2, e.NewAd.Line3, e.NewAd.Line4);
+    banner.AdLoaded += (sender, e) => Console.WriteLine("Banner AdLoaded: {0} ad {1}: {2}", e.NewAd.AdType, e.NewAd.TextAdId,
+        string.Join(" / ", new[] { e.NewAd.Line1, e.NewAd.Line2, e.NewAd.Line3, e.NewAd.Line4 }.Where(line => line != null)));
     banner.AdLoadingError += (sender, e) => Console.WriteLine("Banner AdLoadingError: " + e.Error.Message);
     banner.AdClick += (sender, e) => Console.WriteLine("Banner AdClick: " + e.Ad.TextAdId);
     ((Grid)page.Content).Children.Add(banner);
