@@ -102,8 +102,11 @@ namespace TelvoVan.Tests
                 Assert.Empty(clicks);
                 Assert.Null(Launcher.LastUri);
 
-                Thread.Sleep(1100);
-                Phone.Run(() => Phone.OpenView().image.SimulateTap());
+                Phone.WaitFor(() =>
+                {
+                    Phone.OpenView().image.SimulateTap();
+                    return clicks.Count > 0;
+                }, "a tap after the first second");
                 Assert.Equal("501", Assert.Single(clicks).SizedAdId);
                 Assert.StartsWith("http://s.adnetwork.example/ServeInt/LogClick?", Launcher.LastUri.ToString());
                 Assert.Contains("sizedAdId=501", Launcher.LastUri.Query);

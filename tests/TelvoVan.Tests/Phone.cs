@@ -204,6 +204,10 @@ namespace TelvoVan.Tests
             {
                 return string.Empty;
             }
+            catch (IsolatedStorageException)
+            {
+                return string.Empty;
+            }
         }
 
         /// <summary>
