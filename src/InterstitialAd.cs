@@ -168,6 +168,14 @@ namespace TelvoVan
 
         private void OnNoAd(object sender, InterstitialNoAdEventArgs e)
         {
+            if (this.needToShow)
+            {
+                // Only the ShowAd that waited for this load ends its wait, so a plain LoadAd leaves
+                // another instance's open popup blocking ShowAd.
+                this.needToShow = false;
+                TelvoVanClient.IsInterstitialShowing = false;
+            }
+
             this.OnNoAd(e.Message);
         }
 
@@ -227,6 +235,14 @@ namespace TelvoVan
 
         private void OnAdLoadingError(object sender, InterstitialAdLoadingErrorEventArgs e)
         {
+            if (this.needToShow)
+            {
+                // Only the ShowAd that waited for this load ends its wait, so a plain LoadAd leaves
+                // another instance's open popup blocking ShowAd.
+                this.needToShow = false;
+                TelvoVanClient.IsInterstitialShowing = false;
+            }
+
             this.OnAdLoadingError(e.Error);
         }
 

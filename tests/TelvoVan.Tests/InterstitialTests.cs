@@ -1,3 +1,4 @@
+using System.Net;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -177,14 +178,34 @@ namespace TelvoVan.Tests
         }
 
         [Fact]
-        public void AnUnknownAdUnitRaisesNoAd()
+        public void AShowAdThatEndsInNoAdOrALoadingErrorLeavesLaterShowAdCallsWorking()
         {
             var noAd = new List<string>();
-            var interstitial = Phone.NewInterstitial("unknown-unit", ad => ad.NoAd += (sender, e) => noAd.Add(e.Message));
+            var errors = new List<Exception>();
+            var interstitial = Phone.NewInterstitial("example-interstitial", ad => ad.AdLoadingError += (sender, e) => errors.Add(e.Error));
+            var unknownUnit = Phone.NewInterstitial("unknown-unit", ad => ad.NoAd += (sender, e) => noAd.Add(e.Message));
+            var proxy = WebRequest.DefaultWebProxy;
+            try
+            {
+                Phone.Run(() => unknownUnit.ShowAd());
+                Phone.WaitFor(() => noAd.Count == 1, "NoAd");
 
-            Phone.Run(() => interstitial.LoadAd());
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+                Phone.Run(() => interstitial.ShowAd());
+                Phone.WaitFor(() => errors.Count == 1, "AdLoadingError");
+                WebRequest.DefaultWebProxy = proxy;
 
-            Phone.WaitFor(() => noAd.Count == 1, "NoAd");
+                Phone.Run(() => interstitial.ShowAd());
+                Phone.WaitFor(() => Phone.OpenView() != null, "the popup");
+                Phone.Run(() => unknownUnit.LoadAd());
+                Phone.WaitFor(() => noAd.Count == 2, "NoAd of a plain load");
+                Assert.True(TelvoVanClient.IsInterstitialShowing);
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+                Phone.Run(() => interstitial.Close());
+            }
         }
     }
 }
