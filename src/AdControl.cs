@@ -589,6 +589,12 @@ namespace TelvoVan
 
 		private void OnTapped(object sender, System.Windows.Input.GestureEventArgs e)
 		{
+			// The click targets and the logo handle their own press and release, so a tap on one of
+			// them is not handled again as it bubbles up to the control.
+			if (e.OriginalSource == visibilityCheckMarker1 || e.OriginalSource == visibilityCheckMarker2 ||
+				e.OriginalSource == visibilityCheckMarker3 || e.OriginalSource == visibilityCheckMarker4 ||
+				e.OriginalSource == visibilityCheckWarningText || e.OriginalSource == telvoVanLogo)
+				return;
 			HandleAdClick();
 		}
 
@@ -635,10 +641,11 @@ namespace TelvoVan
 			if (e == null) return;
 			if (e.NewAd == null) return;
 			// Only ads fetched from the network go into the cache; the flag is then cleared so the
-			// next load starts fresh.
+			// next load starts fresh. An interval shortened to a cached ad's remaining lifetime goes
+			// back to the full refresh interval.
 			if (!CachedAdUsed)
 				AdCacher.Cache(e.NewAd);
-			else
+			if (loadingTimer.Interval != TimeSpan.FromSeconds(RefreshInterval))
 				loadingTimer.Interval = TimeSpan.FromSeconds(RefreshInterval);
 			CachedAdUsed = false;
 

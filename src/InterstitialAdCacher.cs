@@ -40,14 +40,16 @@ namespace TelvoVan
 
         public static bool IsAdAvailable()
         {
-            // This check does not take the lock, so it can disagree with a concurrent GetAd.
-            if (cachedAd == null)
+            // This check does not take the lock, so it can disagree with a concurrent GetAd; it reads
+            // the shared field once, so a GetAd in between cannot leave it reading null.
+            var ad = cachedAd;
+            if (ad == null)
             {
                 return false;
             }
 
             // Ads expire 120 seconds after caching; one cached at 10:00:00 is stale from 10:02:00.
-            var cachedExparationDate = cachedAd.CachedOn.AddSeconds(120);
+            var cachedExparationDate = ad.CachedOn.AddSeconds(120);
             if (DateTimeOffset.Now.CompareTo(cachedExparationDate) >= 0)
             {
                 return false;

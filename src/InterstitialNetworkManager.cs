@@ -45,7 +45,17 @@ namespace TelvoVan
                 (IAsyncResult callbackResult) =>
                 {
                     HttpWebRequest request = (HttpWebRequest)callbackResult.AsyncState;
-                    Stream postStream = request.EndGetRequestStream(callbackResult);
+                    Stream postStream;
+                    try
+                    {
+                        postStream = request.EndGetRequestStream(callbackResult);
+                    }
+                    catch (Exception)
+                    {
+                        // Without a request stream, as when the network is unavailable, the
+                        // impression is not logged, as when its response fails.
+                        return;
+                    }
 
                     QueryStringBuilder queryString = GetGeneralPostData(adUnitId, orientation, isTest);
                     queryString.AddArgument("sizedAdId", ad.SizedAdId);
@@ -75,18 +85,20 @@ namespace TelvoVan
                 HttpWebRequest request = (HttpWebRequest)asyncResult.AsyncState;
                 try
                 {
-                    HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult);
-                    Stream stream = response.GetResponseStream();
-
-                    stream.Position = 0;
-                    byte[] bytes = new byte[stream.Length];
-                    int numBytesToRead = (int)stream.Length;
-                    stream.Read(bytes, 0, numBytesToRead);
-                    string str = System.Text.Encoding.Unicode.GetString(bytes, 0, (int)stream.Length);
-                    if (str == "OK")
+                    using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult))
                     {
-                        //We wish to report just the impressions that are valid (meaning the network wrote OK to us).
-                        OnLogAdImpressionCompleted();
+                        Stream stream = response.GetResponseStream();
+
+                        stream.Position = 0;
+                        byte[] bytes = new byte[stream.Length];
+                        int numBytesToRead = (int)stream.Length;
+                        stream.Read(bytes, 0, numBytesToRead);
+                        string str = System.Text.Encoding.Unicode.GetString(bytes, 0, (int)stream.Length);
+                        if (str == "OK")
+                        {
+                            //We wish to report just the impressions that are valid (meaning the network wrote OK to us).
+                            OnLogAdImpressionCompleted();
+                        }
                     }
                 }
                 catch (Exception)
@@ -327,7 +339,17 @@ namespace TelvoVan
                 (IAsyncResult callbackResult) =>
                 {
                     HttpWebRequest request = (HttpWebRequest)callbackResult.AsyncState;
-                    Stream postStream = request.EndGetRequestStream(callbackResult);
+                    Stream postStream;
+                    try
+                    {
+                        postStream = request.EndGetRequestStream(callbackResult);
+                    }
+                    catch (Exception)
+                    {
+                        // Without a request stream, as when the network is unavailable, the
+                        // installation is not reported, as when its response fails.
+                        return;
+                    }
 
                     QueryStringBuilder queryString = GetGeneralPostData();
 
@@ -354,9 +376,11 @@ namespace TelvoVan
                 HttpWebRequest request = (HttpWebRequest)asyncResult.AsyncState;
                 try
                 {
-                    HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult);
-                    if(response.StatusCode == HttpStatusCode.OK)
-                        OnInstallationLogCompleted();
+                    using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult))
+                    {
+                        if(response.StatusCode == HttpStatusCode.OK)
+                            OnInstallationLogCompleted();
+                    }
                 }
                 catch (Exception)
                 { }
@@ -419,7 +443,10 @@ namespace TelvoVan
                 webRequest.AllowReadStreamBuffering = true;
                 webRequest.BeginGetResponse(new AsyncCallback(LoadAdImageCallback), webRequest);
             }
-            catch { }
+            catch (Exception excp)
+            {
+                OnAdLoadingError(excp);
+            }
         }
 #if true
         ///<summary>
@@ -502,7 +529,18 @@ namespace TelvoVan
                 (IAsyncResult callbackResult) =>
                 {
                     HttpWebRequest request = (HttpWebRequest)callbackResult.AsyncState;
-                    Stream postStream = request.EndGetRequestStream(callbackResult);
+                    Stream postStream;
+                    try
+                    {
+                        postStream = request.EndGetRequestStream(callbackResult);
+                    }
+                    catch (Exception excp)
+                    {
+                        // Without a request stream, as when the network is unavailable, the load
+                        // ends in a loading error.
+                        Deployment.Current.Dispatcher.BeginInvoke(() => OnAdLoadingError(excp));
+                        return;
+                    }
 
                     QueryStringBuilder queryString = GetGeneralPostData(adUnitId, orientation, isTest);
 
@@ -532,13 +570,15 @@ namespace TelvoVan
                 HttpWebRequest request = (HttpWebRequest)asyncResult.AsyncState;
                 try
                 {
-                    HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult);
-                    DataContractJsonSerializer ds = new DataContractJsonSerializer(typeof(InterstitialAdInfo));
-                    InterstitialAdInfo adInfo = (InterstitialAdInfo)ds.ReadObject(response.GetResponseStream());
-                    if (adInfo != null)
-                        Deployment.Current.Dispatcher.BeginInvoke(() => OnAdLoaded(adInfo));
-                    else
-                        Deployment.Current.Dispatcher.BeginInvoke(() => OnNoAd("No ad for this ad unit"));
+                    using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult))
+                    {
+                        DataContractJsonSerializer ds = new DataContractJsonSerializer(typeof(InterstitialAdInfo));
+                        InterstitialAdInfo adInfo = (InterstitialAdInfo)ds.ReadObject(response.GetResponseStream());
+                        if (adInfo != null)
+                            Deployment.Current.Dispatcher.BeginInvoke(() => OnAdLoaded(adInfo));
+                        else
+                            Deployment.Current.Dispatcher.BeginInvoke(() => OnNoAd("No ad for this ad unit"));
+                    }
                 }
                 catch (Exception excp)
                 {

@@ -560,15 +560,16 @@ namespace TelvoVan.Models
                 try
                 {
                     // The response from the web server.
-                    HttpWebResponse response =
-                        (HttpWebResponse)networkRequest.EndGetResponse(asyncResult);
+                    using (HttpWebResponse response =
+                        (HttpWebResponse)networkRequest.EndGetResponse(asyncResult))
+                    {
+                        // Read the HTTP response and convert it to an ad.
+                        DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TextAdInfo));
+                        TextAdInfo adInfo = (TextAdInfo)serializer.ReadObject(response.GetResponseStream());
 
-                    // Read the HTTP response and convert it to an ad.
-                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TextAdInfo));
-                    TextAdInfo adInfo = (TextAdInfo)serializer.ReadObject(response.GetResponseStream());
-
-                    // Marshal the event response to the UI thread.
-                    Deployment.Current.Dispatcher.BeginInvoke(() => OnAdLoaded(adInfo));
+                        // Marshal the event response to the UI thread.
+                        Deployment.Current.Dispatcher.BeginInvoke(() => OnAdLoaded(adInfo));
+                    }
                 }
                 catch (Exception excp)
                 {

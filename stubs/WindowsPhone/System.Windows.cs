@@ -61,6 +61,10 @@ namespace System.Windows
     /// </summary>
     public class RoutedEventArgs : EventArgs
     {
+        /// <summary>
+        /// The element that the event was raised on, before it was routed to its parents.
+        /// </summary>
+        public object OriginalSource { get; internal set; }
     }
 
     /// <summary>
@@ -407,7 +411,7 @@ namespace System.Windows
         /// </summary>
         public void SimulateTap()
         {
-            var args = new GestureEventArgs();
+            var args = new GestureEventArgs { OriginalSource = this };
             for (var element = this; element != null; element = element.ParentElement as UIElement)
             {
                 if (element.Tap != null)

@@ -79,7 +79,23 @@ namespace TelvoVan.Tests
                     Assert.True(loadingTimer.IsEnabled);
                     Assert.Equal(99, loaded.Last().TextAdId);
                     Assert.Equal("Cached by another banner", Phone.Part<TextBlock>(banner, "line1").Text);
+
+                    // Loaded again while another cached ad is fresh, the banner waits only for the
+                    // rest of its life, and the next network ad brings back the full interval.
+                    Phone.LayoutRoot.Children.Remove(banner);
+                    AdCacher.Cache(new TextAdInfo { TextAdId = 98, AdType = "Text", Line1 = "Cached again" });
+                    Phone.LayoutRoot.Children.Add(banner);
+                    Assert.Equal(98, loaded.Last().TextAdId);
+                    Assert.True(Phone.Part<System.Windows.Threading.DispatcherTimer>(banner, "loadingTimer").Interval < TimeSpan.FromSeconds(60));
                 });
+                Phone.EmptyBannerCache();
+                Phone.Run(() =>
+                {
+                    banner.Visibility = Visibility.Collapsed;
+                    banner.Visibility = Visibility.Visible;
+                });
+                Phone.WaitFor(() => loaded.Last().TextAdId == 11, "the network ad");
+                Phone.Run(() => Assert.Equal(TimeSpan.FromSeconds(60), Phone.Part<System.Windows.Threading.DispatcherTimer>(banner, "loadingTimer").Interval));
             }
             finally
             {
@@ -106,8 +122,21 @@ namespace TelvoVan.Tests
             Phone.Run(() => Phone.Part<UIElement>(banner, "telvoVanLogo").SimulatePress());
             Assert.Null(Launcher.LastUri);
             Thread.Sleep(1100);
-            Phone.Run(() => Phone.Part<UIElement>(banner, "telvoVanLogo").SimulatePress());
+            Phone.Run(() =>
+            {
+                // A finger on the logo or a click target raises its press and release, then the Tap
+                // that bubbles up to the control: the logo clicks no ad, a target clicks it once.
+                Phone.Part<UIElement>(banner, "telvoVanLogo").SimulatePress();
+                Phone.Part<UIElement>(banner, "telvoVanLogo").SimulateTap();
+            });
             Assert.StartsWith("http://www.adexchange.example/", Launcher.LastUri.ToString());
+            Thread.Sleep(1100);
+            Phone.Run(() =>
+            {
+                Phone.Part<UIElement>(banner, "visibilityCheckMarker1").SimulatePress();
+                Phone.Part<UIElement>(banner, "visibilityCheckMarker1").SimulateTap();
+            });
+            Assert.Equal(new[] { 11, 11 }, clicks);
             Phone.Run(() => Phone.LayoutRoot.Children.Remove(banner));
 
             banner = Phone.AddBanner("store-banner", loaded);
