@@ -24,11 +24,9 @@ namespace TelvoVan
             Message = message;
         }
     }
-#if true
     ///<summary>
     ///      Network Manager class. Used only internally by the Control
     ///</summary>
-#endif
     class InterstitialNetworkManager
     {
 
@@ -109,23 +107,17 @@ namespace TelvoVan
         ///<summary>
         ///      Event arisen when installation log has been successfully completed. Is arisen via OnInstallationLogCompleted() method.
         ///</summary>
-#if true
         ///<seealso cref="OnInstallationLogCompleted"/>
-#endif
         public event EventHandler<EventArgs> InstallationLogCompleted;
         ///<summary>
         ///      Event arisen when ad has been successfully loaded. Is arisen via OnAdLoaded() method.
         ///</summary>
-#if true
         ///<seealso cref="OnAdLoaded"/>
-#endif
         public event EventHandler<InterstitialAdLoadedEventArgs> AdLoaded;
         ///<summary>
         ///      Event arisen when ad hasn't been loaded. Is arisen via OnAdLoadingError() method.
         ///</summary>
-#if true
         ///<seealso cref="OnAdLoadingError"/>
-#endif
         public event EventHandler<InterstitialAdLoadingErrorEventArgs> AdLoadingError;
         ///<summary>
         ///      Event arisen when ad's image has been successfully loaded.
@@ -134,9 +126,7 @@ namespace TelvoVan
         ///<summary>
         ///      Event arisen when Ad impression has been successfully logged. Is arisen via OnLogAdImpressionCompleted() method.
         ///</summary>
-#if true
         ///<seealso cref="OnLogAdImpressionCompleted"/>
-#endif
         public event EventHandler<EventArgs> AdImpressionLogCompleted;
         ///<summary>
         ///      Event arisen when ad which is served was a "no ad ad".
@@ -146,12 +136,10 @@ namespace TelvoVan
         ///<summary>
         ///      Gets request uri to log ad clicks.
         ///</summary>
-#if true
         ///<param name="adUnitId">Ad unit id of the ad.</param>
         ///<param name="adId">Id of the clicked ad.</param>
         ///<param name="viewMode">The TelvoVan control's view mode. Used by market stats.</param>
         ///<param name="isTest">Boolean indicating whether ad is test ad or not.</param>
-#endif
         public Uri GetClickLogRequestUri(string adUnitId, string adId, PageOrientation viewMode, bool isTest)
         {
             UriBuilder uriBuilder = new UriBuilder("http", Host);
@@ -209,11 +197,9 @@ namespace TelvoVan
 
             return uriBuilder.Uri;
         }
-#if true
         ///<summary>
         ///      Helper to calculate the SHA1 hash. Used for validating ad impressions.
         ///</summary>
-#endif
         private string GenerateHash(string value)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(value);
@@ -228,11 +214,9 @@ namespace TelvoVan
 
             return hashString;
         }
-#if true
         ///<summary>
         ///      Event handler for installation log completion. Raises an event when completed.
         ///</summary>
-#endif
         private void OnInstallationLogCompleted()
         {
             EventHandler<EventArgs> handler = InstallationLogCompleted;
@@ -322,11 +306,9 @@ namespace TelvoVan
 
             return queryString;
         }
-#if true
         ///<summary>
         ///      Reports installation. Used only at the first launch.
         ///</summary>
-#endif
         public void ReportInstallation()
         {
             UriBuilder uriBuilder = new UriBuilder("http", Host);
@@ -386,11 +368,9 @@ namespace TelvoVan
                 { }
             }
         }
-#if true
         ///<summary>
         ///      Event handler for "ad loaded" event. Raises AdLoaded event.
         ///</summary>
-#endif
         private void OnAdLoaded(InterstitialAdInfo newAd)
         {
             newAd = EliminateNullStrings(newAd);
@@ -419,22 +399,18 @@ namespace TelvoVan
 
             return adInfo;
         }
-#if true
         ///<summary>
         ///      Handles the AdLoadingError. Raises AdLoadingError event (mostly because of exceptions).
         ///</summary>
-#endif
         private void OnAdLoadingError(Exception error)
         {
             EventHandler<InterstitialAdLoadingErrorEventArgs> handler = AdLoadingError;
             if (handler != null)
                 handler(this, new InterstitialAdLoadingErrorEventArgs(error));
         }
-#if true
         ///<summary>
         ///      Loads ad's image from the specifed url.
         ///</summary>
-#endif
         public void LoadAdImage(InterstitialAdInfo ad)
         {
             try
@@ -448,13 +424,11 @@ namespace TelvoVan
                 OnAdLoadingError(excp);
             }
         }
-#if true
         ///<summary>
         ///      Callback after trying to load the ad's image. Raises ImageLoaded event if succeeded, otherwise raises
         ///      AdLoadingError event.
         ///</summary>
         ///<param name="asyncResult">AsyncResult provided by the default async callback.</param>
-#endif
         private void LoadAdImageCallback(IAsyncResult asyncResult)
         {
             if (asyncResult.IsCompleted)
@@ -486,11 +460,9 @@ namespace TelvoVan
                 }
             }
         }
-#if true
         ///<summary>
         ///      Event handler for ad impression log completion. Raises an event when completed.
         ///</summary>
-#endif
         private void OnLogAdImpressionCompleted()
         {
             EventHandler<EventArgs> handler = AdImpressionLogCompleted;
@@ -512,11 +484,9 @@ namespace TelvoVan
         ///<summary>
         ///      Loads new ad from the server.
         ///</summary>
-#if true
         ///<param name="adUnitId">Ad unit ID of the ad.</param>
         ///<param name="orientation">Orientation of the Ad View control.</param>
         ///<param name="isTest">Boolean indicating whether we want a test ad or not.</param>
-#endif
         public void LoadNewAd(string adUnitId, PageOrientation orientation, bool isTest)
         {
             UriBuilder uriBuilder = new UriBuilder("http", Host);
@@ -555,14 +525,12 @@ namespace TelvoVan
                 , httpWebRequestLookupAd
             );
         }
-#if true
         ///<summary>
         ///      Callback after trying to load the ad from the server.
         ///      Raises AdLoaded event if succeeeded, otherwise raises
         ///      AdLoadingError event.
         ///</summary>
         ///<param name="asyncResult">AsyncResult provided by the default async callback.</param>
-#endif
         private void LoadNewAdCallback(IAsyncResult asyncResult)
         {
             if (asyncResult.IsCompleted)
@@ -586,12 +554,10 @@ namespace TelvoVan
                 }
             }
         }
-#if true
         ///<summary>
         ///      Event handler for "NoAd" situations. Raises NoAd
         ///      event if we've got a house ad.
         ///</summary>
-#endif
         private void OnNoAd(string message)
         {
             EventHandler<InterstitialNoAdEventArgs> handler = NoAd;
@@ -599,20 +565,16 @@ namespace TelvoVan
                 handler(this, new InterstitialNoAdEventArgs(message));
         }
 
-#if true
         ///<summary>
         ///      Gets the host of the ad server.
         ///</summary>
-#endif
         private string Host
         {
             get { return "s.adnetwork.example/ServeInt"; }
         }
-#if true
         ///<summary>
         ///      Gets or sets the control version.
         ///</summary>
-#endif
         public string ControlVersion { get; set; }
 
         #region                         CTOR's

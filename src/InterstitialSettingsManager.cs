@@ -8,18 +8,14 @@ using Microsoft.Phone.Info;
 
 namespace TelvoVan
 {
-#if true
     ///<summary>
     ///      This class is used - internally by the control - to get/save the control settings.
     ///</summary>
-#endif
     class InterstitialSettingsManager
     {
-#if true
         ///<summary>
         ///      Gets the control settings object from isolated storage.
         ///</summary>
-#endif
         public static InterstitialControlSettings GetSettings()
         {
             IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForApplication();
@@ -67,11 +63,9 @@ namespace TelvoVan
             return settings;
         }
 
-#if true
         ///<summary>
         ///      Saves control settings object to isolated storage.
         ///</summary>
-#endif
         public static void SaveSettings(InterstitialControlSettings settings)
         {
             IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForApplication();
@@ -89,11 +83,9 @@ namespace TelvoVan
             }
         }
 
-#if true
         ///<summary>
         ///      Gets the installation info object.
         ///</summary>
-#endif
         public static InterstitialInstallationInfo GetInstallationInfo(string appId, string installationId,
                                                               string devPlatform, string controlVersion)
         {
