@@ -7,8 +7,6 @@ using TelvoVan;
 
 namespace TelvoVan
 {
-    using Microsoft.Phone.Controls;
-
     /// <summary>
     /// Orientation converter for Interstitials to use
     /// </summary>

@@ -7,7 +7,6 @@ using TelvoVan;
 
 namespace TelvoVan
 {
-    using System;
     using TelvoVan.Models;
     using TelvoVan.Banners.Core;
 

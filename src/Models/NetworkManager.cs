@@ -8,8 +8,6 @@ using System.Windows.Shapes;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Security.Cryptography;
-using SHA1 = System.Security.Cryptography.SHA1;
-using SHA1Managed = System.Security.Cryptography.SHA1Managed;
 
 using System.IO;
 using System.Globalization;

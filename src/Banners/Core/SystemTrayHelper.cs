@@ -7,11 +7,6 @@ using Microsoft.Phone.Shell;
 
 namespace TelvoVan.Banners.Core
 {
-    using System;
-    using System.Windows;
-    using Microsoft.Phone.Controls;
-    using Microsoft.Phone.Shell;
-
     /// <summary>
     /// Helper static class for SystemTray height calculation.
     /// </summary>
