@@ -101,7 +101,7 @@ namespace TelvoVan
 			networkManager.AdLoaded += OnNetworkManagerAdLoaded;
 			networkManager.ImageLoaded += OnNetworkManagerImageLoaded;
 			networkManager.AdLoadingError += OnNetworkManagerAdLoadingError;
-			networkManager.ClickLogCompleted += OnClickLoadCompleted;
+			networkManager.ClickLogCompleted += OnClickLogCompleted;
 			networkManager.InstallationLogCompleted += OnInstallationLogCompleted;
 			Loaded += OnLoaded;
 			Unloaded += OnUnloaded;
@@ -758,7 +758,7 @@ namespace TelvoVan
 			OnAdLoadingError(e.Error);
 		}
 
-		private void OnClickLoadCompleted(object sender, EventArgs e)
+		private void OnClickLogCompleted(object sender, EventArgs e)
 		{
 			// Clearing the saved id after a successful click log stops the click from being sent
 			// again on the next load.

@@ -49,8 +49,8 @@ namespace TelvoVan
             }
 
             // Ads expire 120 seconds after caching; one cached at 10:00:00 is stale from 10:02:00.
-            var cachedExparationDate = ad.CachedOn.AddSeconds(120);
-            if (DateTimeOffset.Now.CompareTo(cachedExparationDate) >= 0)
+            var cachedExpirationDate = ad.CachedOn.AddSeconds(120);
+            if (DateTimeOffset.Now.CompareTo(cachedExpirationDate) >= 0)
             {
                 return false;
             }
@@ -62,11 +62,11 @@ namespace TelvoVan
         {
             // Throws NullReferenceException when nothing is cached.
             DateTimeOffset expirationDate = cachedAd.CachedOn.AddSeconds(refreshInterval);
-            TimeSpan ipRange = expirationDate - DateTimeOffset.Now;
+            TimeSpan remainingTime = expirationDate - DateTimeOffset.Now;
 
             // The value is truncated toward zero and clamped below at zero; 12.9 seconds left
             // gives 12.
-            var val = (int)ipRange.TotalSeconds;
+            var val = (int)remainingTime.TotalSeconds;
             if (val > 0)
             {
                 return val;

@@ -45,7 +45,7 @@ namespace TelvoVan
         private void InterstitialUserControl_Loaded(object sender, RoutedEventArgs e)
         {
             var screenSize = GetScreenSize();
-            Thickness positionExceptOffset = new Thickness();
+            Thickness imageMargin = new Thickness();
             Size imageSize = new Size();
             Double trueStatusBarHeight = SystemTrayHelper.TrueSystemTrayHeight;
 
@@ -58,31 +58,31 @@ namespace TelvoVan
                 {
                     case PageOrientation.Landscape:
                         screenSize.Width -= trueStatusBarHeight;
-                        positionExceptOffset.Left = trueStatusBarHeight;
+                        imageMargin.Left = trueStatusBarHeight;
                         break;
                     case PageOrientation.LandscapeLeft:
                         screenSize.Width -= trueStatusBarHeight;
-                        positionExceptOffset.Left = trueStatusBarHeight;
+                        imageMargin.Left = trueStatusBarHeight;
                         break;
                     case PageOrientation.LandscapeRight:
                         screenSize.Width -= trueStatusBarHeight;
-                        positionExceptOffset.Left = trueStatusBarHeight;
+                        imageMargin.Left = trueStatusBarHeight;
                         break;
                     case PageOrientation.PortraitUp:
                         screenSize.Height -= trueStatusBarHeight;
-                        positionExceptOffset.Top = trueStatusBarHeight;
+                        imageMargin.Top = trueStatusBarHeight;
                         break;
                     case PageOrientation.Portrait:
                         screenSize.Height -= trueStatusBarHeight;
-                        positionExceptOffset.Top = trueStatusBarHeight;
+                        imageMargin.Top = trueStatusBarHeight;
                         break;
                     case PageOrientation.PortraitDown:
                         screenSize.Height -= trueStatusBarHeight;
-                        positionExceptOffset.Top = trueStatusBarHeight;
+                        imageMargin.Top = trueStatusBarHeight;
                         break;
                     case PageOrientation.None:
                         screenSize.Height -= trueStatusBarHeight;
-                        positionExceptOffset.Top = trueStatusBarHeight;
+                        imageMargin.Top = trueStatusBarHeight;
                         break;
                     default:
                         break;
@@ -96,17 +96,17 @@ namespace TelvoVan
             imageSize.Height = screenSize.Height * 0.8333333333333333;
 
             // set image position
-            positionExceptOffset.Left += (screenSize.Width - imageSize.Width) / 2;
+            imageMargin.Left += (screenSize.Width - imageSize.Width) / 2;
             // The centring margin is added on top of the status bar offset, so the offset stays
             // only on the leading side.
-            positionExceptOffset.Top += (screenSize.Height - imageSize.Height) / 2;
-            positionExceptOffset.Right += (screenSize.Width - imageSize.Width) / 2;
-            positionExceptOffset.Bottom += (screenSize.Height - imageSize.Height) / 2;
+            imageMargin.Top += (screenSize.Height - imageSize.Height) / 2;
+            imageMargin.Right += (screenSize.Width - imageSize.Width) / 2;
+            imageMargin.Bottom += (screenSize.Height - imageSize.Height) / 2;
 
             // assign to an image
             this.image.Width = imageSize.Width;
             this.image.Height = imageSize.Height;
-            this.image.Margin = positionExceptOffset;
+            this.image.Margin = imageMargin;
             // The handler is attached after the size is set, so that the rotation and close button
             // are positioned from the image's laid-out size.
             this.image.SizeChanged += image_SizeChanged;

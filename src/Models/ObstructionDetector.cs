@@ -166,11 +166,11 @@ namespace TelvoVan.Models
             FrameworkElement firstElement,
             FrameworkElement secondElement)
         {
-            var firstTranform = firstElement.TransformToVisual(frame);
+            var firstTransform = firstElement.TransformToVisual(frame);
             var secondTransform = secondElement.TransformToVisual(frame);
 
             var firstBounds = TransformBoundsToPortrait(
-                firstTranform.TransformBounds(new Rect(0, 0, firstElement.ActualWidth, firstElement.ActualHeight)),
+                firstTransform.TransformBounds(new Rect(0, 0, firstElement.ActualWidth, firstElement.ActualHeight)),
                 page);
 
             var secondBounds = TransformBoundsToPortrait(
@@ -201,7 +201,7 @@ namespace TelvoVan.Models
         /// Removes elements named VisibilityCheckWarningText from the hit list so a warning overlay
         /// is never counted as a cover. The list passed in is changed in place and also returned.
         /// </summary>
-        private static List<UIElement> RemoveVisibilityCheckWarmingText(List<UIElement> covers)
+        private static List<UIElement> RemoveVisibilityCheckWarningText(List<UIElement> covers)
         {
             List<UIElement> removableCovers = new List<UIElement>();
 
@@ -242,7 +242,7 @@ namespace TelvoVan.Models
                 transform.TransformBounds(new Rect(1, 1, marker.ActualWidth - 2, marker.ActualHeight - 2)), page);
 
             var covers = (List<UIElement>)VisualTreeHelper.FindElementsInHostCoordinates(markerBounds, page);
-            covers = RemoveVisibilityCheckWarmingText(covers);
+            covers = RemoveVisibilityCheckWarningText(covers);
             // First() throws on an empty hit list. The caller's catch then turns that into a
             // result of not obstructed.
             var result = IsElementChildOf(covers.First(), marker);
