@@ -97,7 +97,7 @@ namespace TelvoVan
 		public AdControl()
 		{
 			DefaultStyleKey = typeof(AdControl);
-			networkManager = new NetworkManager("9.0.0.4");
+			networkManager = new NetworkManager(TelvoVanClient.ControlVersion);
 			networkManager.AdLoaded += OnNetworkManagerAdLoaded;
 			networkManager.ImageLoaded += OnNetworkManagerImageLoaded;
 			networkManager.AdLoadingError += OnNetworkManagerAdLoadingError;

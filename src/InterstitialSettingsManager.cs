@@ -129,8 +129,8 @@ namespace TelvoVan
 
                 if (installationInfo.ScreenHeight != null && installationInfo.ScreenWidth != null
                     && installationInfo.DPI != null && (installationInfo.DPI > 0))
-                    installationInfo.ScreenDiagonal = Math.Sqrt(Math.Pow(installationInfo.ScreenWidth.Value / (Double)installationInfo.DPI.Value, 2) +
-                        Math.Pow(installationInfo.ScreenHeight.Value / (Double)installationInfo.DPI.Value, 2));
+                    installationInfo.ScreenDiagonal = Math.Sqrt(Math.Pow(installationInfo.ScreenWidth.Value / installationInfo.DPI.Value, 2) +
+                        Math.Pow(installationInfo.ScreenHeight.Value / installationInfo.DPI.Value, 2));
             }
             catch { }
             return installationInfo;

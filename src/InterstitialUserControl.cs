@@ -132,7 +132,6 @@ namespace TelvoVan
         private void AddCloseButton(PageOrientation orientation, Size newSize)
         {
             this.CloseButtonGrid.Visibility = Visibility.Visible;
-            var screenSize = GetScreenSize();
             switch (orientation)
             {
                 case PageOrientation.LandscapeLeft:

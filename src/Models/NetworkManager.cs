@@ -477,8 +477,7 @@ namespace TelvoVan.Models
 
             UriBuilder builder = new UriBuilder("http", ImageHost, Port);
             builder.Path = pathBuilder.ToString();
-            Uri imageUri = builder.Uri;
-            return imageUri;
+            return builder.Uri;
         }
         #endregion
 

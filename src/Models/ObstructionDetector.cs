@@ -30,8 +30,7 @@ namespace TelvoVan.Models
                 }
                 current = VisualTreeHelper.GetParent(current);
             }
-            PhoneApplicationPage page = current as PhoneApplicationPage;
-            return page;
+            return current as PhoneApplicationPage;
         }
 
         /// <summary>
@@ -49,8 +48,7 @@ namespace TelvoVan.Models
                 }
                 current = VisualTreeHelper.GetParent(current);
             }
-            PhoneApplicationFrame frame = current as PhoneApplicationFrame;
-            return frame;
+            return current as PhoneApplicationFrame;
         }
 
         /// <summary>
@@ -250,7 +248,7 @@ namespace TelvoVan.Models
             {
                 culpritElement = (FrameworkElement)covers.First();
 
-                var root = GetRootCoveringElement(frame, page, marker, (FrameworkElement)covers.First());
+                var root = GetRootCoveringElement(frame, page, marker, covers.First());
 
                 // In test mode the top covering element is painted red so the cause can be seen on
                 // screen.

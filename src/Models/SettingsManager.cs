@@ -80,7 +80,7 @@ namespace TelvoVan.Models
             {
                 serializer.Serialize(stream, settings);
                 stream.Close();
-            };
+            }
         }
 
         /// <summary>

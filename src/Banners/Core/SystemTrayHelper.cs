@@ -80,8 +80,7 @@ namespace TelvoVan.Banners.Core
                 }
 
                 // Example: landscape at 150 gives 72 / 1.5 = 48.
-                var returnValue = trueSystemTrayHeight / scaleFactor;
-                return returnValue;
+                return trueSystemTrayHeight / scaleFactor;
             }
         }
     }
