@@ -240,7 +240,7 @@ namespace TelvoVan
                         Angle = 90
                     });
                     // After a +90 degree turn about the origin, the content lies at negative X, so
-                    // it is shifted right by the portrait height.
+                    // it is shifted right by the displayed height, which is the portrait width.
                     popupTransform.Children.Add(new TranslateTransform() { X = screenSize.Height, Y = 0 });
                     break;
                 case PageOrientation.LandscapeRight:
