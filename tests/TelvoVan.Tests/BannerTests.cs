@@ -8,7 +8,7 @@ using Launcher = Windows.System.Launcher;
 namespace TelvoVan.Tests
 {
     /// <summary>
-    /// Jobs 10, 11, 12 and 14: the banner on a page against the stand-in server.
+    /// The banner on a page against the stand-in server.
     /// </summary>
     public class BannerTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace TelvoVan.Tests
 {
     /// <summary>
-    /// Jobs 1 and 2: the installation is reported once, by Initialize and by StartTracking.
+    /// The installation is reported once, by Initialize and by StartTracking.
     /// </summary>
     public class InstallationTests
     {

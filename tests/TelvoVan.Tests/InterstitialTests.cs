@@ -9,7 +9,7 @@ using Launcher = Windows.System.Launcher;
 namespace TelvoVan.Tests
 {
     /// <summary>
-    /// Jobs 3 to 9: the interstitial against the stand-in server, shown when it has loaded as an app
+    /// The interstitial against the stand-in server, shown when it has loaded as an app
     /// would show it.
     /// </summary>
     public class InterstitialTests

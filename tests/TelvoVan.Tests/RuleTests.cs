@@ -10,7 +10,7 @@ using Xunit;
 namespace TelvoVan.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on that need no view and no server.
+    /// The library's rules that need no view and no server.
     /// </summary>
     public class RuleTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace TelvoVan.Tests
 {
     /// <summary>
-    /// Job 13: the banner's visibility check.
+    /// The banner's visibility check.
     /// </summary>
     public class VisibilityTests
     {
